@@ -9,7 +9,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using DraleRel.exceptions;
 using DraleRel.shared.Models.SessionData.Events;
 
 namespace DraleRel.shared.Models.SessionData

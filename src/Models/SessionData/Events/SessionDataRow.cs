@@ -8,7 +8,6 @@
 using System;
 using DraleRel.utils;
 using Windows.Data.Json;
-using Windows.Foundation.Collections;
 using System.Runtime.Serialization;
 
 namespace DraleRel.shared.Models.SessionData.Events

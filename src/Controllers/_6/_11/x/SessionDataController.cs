@@ -40,7 +40,7 @@ namespace DraleRel.shared.Controllers._6._11.x
         /// </summary>
         public bool IsEnabled { get; set; }
         public long Timeout { get; private set; }
-        private AdInstance m_sdk = null;
+        private AnalyticsService m_sdk = null;
         SessionDataDatabase m_sessionDataDatabase;
 
         /// <summary>
@@ -117,7 +117,7 @@ namespace DraleRel.shared.Controllers._6._11.x
 
         }
 
-        public void UpdateAfterConfigResponse(SharedConfig nc, AdInstance zentezaAd, JsonObject reply)
+        public void UpdateAfterConfigResponse(SharedConfig nc, AnalyticsService zentezaAd, JsonObject reply)
         {
             try
             {
@@ -277,7 +277,7 @@ namespace DraleRel.shared.Controllers._6._11.x
         /// <summary>
         /// Only stores the ad instance under the lock; it adds no row and does not check IsEnabled.
         /// </summary>
-        public void WatchForEndOfInitialization(AdInstance zentezaAd)
+        public void WatchForEndOfInitialization(AnalyticsService zentezaAd)
         {
             try
             {

@@ -1,0 +1,40 @@
+using DraleRel.shared.Controllers._6._11.x;
+
+namespace DraleRel
+{
+    public enum AdOrientation
+    {
+        Landscape,
+        Portrait,
+        AutoRotate
+    }
+
+    /// <summary>
+    /// A place in the app where ads are shown. A header-bidding placement keeps up to MaxHbCache
+    /// ads precached, each with its own bid token.
+    /// </summary>
+    public class Placement
+    {
+        public string referenceId { get; set; }
+        public bool IsHeaderBidding { get; set; }
+        public int MaxHbCache { get; set; }
+    }
+
+    /// <summary>
+    /// The SDK instance the app creates with its placements; it starts the controllers of its
+    /// namespace.
+    /// </summary>
+    public class AnalyticsService
+    {
+        public string NameSpace { get; }
+        public Placement[] Placements { get; }
+        internal SessionDataController SessionData { get; }
+
+        public AnalyticsService(string nameSpace, params Placement[] placements)
+        {
+            NameSpace = nameSpace;
+            Placements = placements;
+            SessionData = new SessionDataController(nameSpace);
+        }
+    }
+}

@@ -1,0 +1,69 @@
+using System;
+using System.Collections.Concurrent;
+using System.Threading.Tasks;
+using DraleRel.shared.CrossCuttingConcerns;
+using DraleRel.shared.Models;
+using DraleRel.shared.Network;
+
+namespace DraleRel.shared
+{
+    /// <summary>
+    /// Holds one environment for each namespace, made on first use.
+    /// </summary>
+    internal static class InstanceManager
+    {
+        public static readonly EnvironmentSet Environemnt = new EnvironmentSet();
+
+        internal class EnvironmentSet
+        {
+            private readonly ConcurrentDictionary<string, SdkEnvironment> m_environments = new ConcurrentDictionary<string, SdkEnvironment>();
+
+            public SdkEnvironment this[string nameSpace] => m_environments.GetOrAdd(nameSpace, ns => new SdkEnvironment(ns));
+        }
+    }
+
+    /// <summary>
+    /// What the controllers and models of one namespace share: settings, network, storage and
+    /// logging.
+    /// </summary>
+    internal class SdkEnvironment
+    {
+        private readonly string m_nameSpace;
+        private readonly DbInstance m_db = new DbInstance();
+        private readonly ConcurrentDictionary<Type, object> m_tables = new ConcurrentDictionary<Type, object>();
+
+        public SdkEnvironment(string nameSpace)
+        {
+            m_nameSpace = nameSpace;
+            NetworkManager = new NetworkManager(GetLogger<NetworkManager>());
+        }
+
+        public SharedConfig Config { get; } = new SharedConfig();
+        public int RetryAttemptCritical { get; set; } = 3;
+        public TimeSpan DelayForSoftError { get; set; } = TimeSpan.FromSeconds(2);
+        public NetworkManager NetworkManager { get; }
+        public string SDKUserAgent { get; set; } = "DraleRel/6.11 (Windows; net10.0)";
+
+        /// <summary>
+        /// A new request on each read.
+        /// </summary>
+        public NetworkRequest NetworkRequest => new NetworkRequest();
+
+        public Logger GetLogger<T>() => new Logger($"{m_nameSpace}.{typeof(T).Name}");
+
+        public Task<DbInstance> GetDbSafeAsync() => Task.FromResult(m_db);
+
+        public DbTable_1<T> GetTableSafe<T>() where T : DBEntity
+        {
+            return (DbTable_1<T>)m_tables.GetOrAdd(typeof(T), _ => new DbTable_1<T>(m_nameSpace));
+        }
+    }
+
+    internal class SharedConfig
+    {
+        /// <summary>Where session data reports are posted; no report is sent while it is empty.</summary>
+        public string EndpointSdkBi { get; set; }
+        /// <summary>Where ads are requested.</summary>
+        public string EndpointAds { get; set; }
+    }
+}

@@ -28,3 +28,40 @@ namespace DraleRel.Tests
         }
     }
 }
+
+namespace DraleRel.Tests
+{
+    using System.IO;
+    using System.IO.Compression;
+    using System.Net;
+    using Windows.UI.Core;
+    using Windows.UI.Xaml;
+
+    public class SessionDataSendTests
+    {
+        [Fact]
+        public async Task ReachingTheLimitPostsTheGzippedReport()
+        {
+            int port = 20000 + System.Random.Shared.Next(20000);
+            using var listener = new HttpListener();
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Start();
+            var sdk = await TestSdk.NewSdk();
+            InstanceManager.Environemnt[sdk.NameSpace].Config.EndpointSdkBi = $"http://127.0.0.1:{port}/bi";
+            var session = sdk.SessionData;
+            session.UpdateAfterConfigResponse(new SharedConfig(), sdk, TestSdk.Json("{\"session\":{\"enabled\":true,\"limit\":2}}"));
+
+            Window.Current.CoreWindow.RaiseActivated(CoreWindowActivationState.Deactivated);
+            Thread.Sleep(2);
+            session.RememberUserWasRewarded("e1");
+
+            var context = await listener.GetContextAsync();
+            string body = new StreamReader(new GZipStream(context.Request.InputStream, CompressionMode.Decompress)).ReadToEnd();
+            context.Response.Close();
+            var events = TestSdk.Json(body)["session_events"].GetArray();
+            Assert.Equal("app_background", events[0].GetObject()["event"].GetString());
+            Assert.Equal("e1", events[1].GetObject()["event_id"].GetString());
+            Assert.Equal("windows", TestSdk.Json(body)["platform"].GetString());
+        }
+    }
+}

@@ -4,6 +4,8 @@ using System.Threading.Tasks;
 using DraleRel.shared.Models.Storage;
 using Windows.Data.Json;
 
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace DraleRel.Tests
 {
     /// <summary>

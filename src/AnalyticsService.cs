@@ -1,3 +1,5 @@
+using DraleRel.shared;
+using DraleRel.shared.Controllers;
 using DraleRel.shared.Controllers._6._11.x;
 
 namespace DraleRel
@@ -29,12 +31,26 @@ namespace DraleRel
         public string NameSpace { get; }
         public Placement[] Placements { get; }
         internal SessionDataController SessionData { get; }
+        internal ISdkTokenApiController SdkTokenApi { get; }
 
         public AnalyticsService(string nameSpace, params Placement[] placements)
         {
             NameSpace = nameSpace;
             Placements = placements;
             SessionData = new SessionDataController(nameSpace);
+            SdkTokenApi = InstanceManager.Environemnt[nameSpace].SdkTokenApiController;
+            foreach (Placement placement in placements)
+            {
+                InstanceManager.Environemnt[nameSpace].AdManagers[placement.referenceId] = new AdManager(nameSpace, placement.referenceId);
+            }
+        }
+
+        /// <summary>
+        /// Has the placement's AdManager request an ad; adConfig and isPrecache change nothing here.
+        /// </summary>
+        internal void InternalLoadAd(string placementId, object adConfig, bool isPrecache)
+        {
+            InstanceManager.Environemnt[NameSpace].AdManagers[placementId].RequestAd();
         }
     }
 }

@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
+using DraleRel.shared.Controllers;
+using DraleRel.shared.Controllers._6._9.x;
 using System.Threading.Tasks;
 using DraleRel.shared.CrossCuttingConcerns;
 using DraleRel.shared.Models;
@@ -36,6 +39,20 @@ namespace DraleRel.shared
         {
             m_nameSpace = nameSpace;
             NetworkManager = new NetworkManager(GetLogger<NetworkManager>());
+            PersistentSettings = new PersistentSettings(nameSpace);
+            m_sdkTokenApiController = new Lazy<ISdkTokenApiController>(() => new SdkTokenApiController(nameSpace));
+        }
+
+        private readonly Lazy<ISdkTokenApiController> m_sdkTokenApiController;
+        public ISdkTokenApiController SdkTokenApiController => m_sdkTokenApiController.Value;
+        /// <summary>The AdManager of each placement, by placement id.</summary>
+        public Dictionary<string, AdManager> AdManagers { get; } = new Dictionary<string, AdManager>();
+        public PersistentSettings PersistentSettings { get; }
+
+        public NetworkRequest SetDefaultUserAgent(NetworkRequest request)
+        {
+            request.UserAgent = SDKUserAgent;
+            return request;
         }
 
         public SharedConfig Config { get; } = new SharedConfig();

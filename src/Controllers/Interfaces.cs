@@ -25,3 +25,28 @@ namespace DraleRel.shared.Controllers
         Task<JsonObject> GetJsonReport();
     }
 }
+
+namespace DraleRel.shared.Controllers
+{
+    using System.Collections.Generic;
+    using DraleRel.shared.Models.SdkTokenApi;
+
+    internal interface ISdkTokenApiController
+    {
+        bool IsEnabled { get; set; }
+        AdMarkupModel ParseAdMarkup(string markupText);
+        Dictionary<string, string> AsRealtimeAdUrlPost(string targetPlacement = null);
+        string GetMediatorTokenV2(string placement = null, long maxSuperTokenSize = 0, bool dontIncrementOrdinal = false);
+        string GetMediatorTokenV3(string placement = null, long maxSuperTokenSize = 0, bool dontIncrementOrdinal = false);
+        void ResetOrdinalRequestCount();
+        Dictionary<string, List<string>> GetAllBidTokensByPlacement(string targetPlacement = null);
+        void UpdateAfterConfigResponse(SharedConfig nc, AnalyticsService sdk, JsonObject reply, JsonObject endpoints);
+        bool AreAssetsBlockedByEventId(string eventId);
+        bool ParseAdMarkupAndDownloadAdAssets(string placement, AdManager adManager, string headerBiddingMarkup);
+        string GetEventIdFromAdMarkup(string adMarkup);
+        Task<bool> FireTrackingUrls(List<string> trackingUrls);
+        Task PreCacheHBBidTokensAfterInitialization(AnalyticsService zentezaAd, Placement[] placements);
+        Task<bool> SaveMediationTokenForBeforeInitialize();
+        void FireWinNotification(AdBundle ad);
+    }
+}

@@ -79,3 +79,47 @@ namespace DraleRel.Tests
         }
     }
 }
+
+namespace DraleRel.Tests
+{
+    using System.Collections.Generic;
+    using System.Net;
+    using System.Threading;
+    using DraleRel.shared;
+    using Xunit;
+
+    public class SdkTokenApiNetworkTests
+    {
+        [Fact]
+        public async Task PrecacheLoadsBidTokensAndTrackingUrlsAreFired()
+        {
+            int port = 20000 + Random.Shared.Next(20000);
+            using var listener = new HttpListener();
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Start();
+            var paths = new List<string>();
+            _ = Task.Run(async () =>
+            {
+                for (int n = 0; ; n++)
+                {
+                    var context = await listener.GetContextAsync();
+                    lock (paths) paths.Add(context.Request.Url.AbsolutePath);
+                    byte[] body = System.Text.Encoding.UTF8.GetBytes($"{{\"ads\":[{{\"ad_markup\":{{\"id\":\"a{n}\",\"bid_token\":\"bt{n}\"}}}}]}}");
+                    context.Response.OutputStream.Write(body);
+                    context.Response.Close();
+                }
+            });
+            var placement = new Placement { referenceId = "hb", IsHeaderBidding = true, MaxHbCache = 2 };
+            var sdk = await TestSdk.NewSdk(placement);
+            InstanceManager.Environemnt[sdk.NameSpace].Config.EndpointAds = $"http://127.0.0.1:{port}/ads";
+            sdk.SdkTokenApi.IsEnabled = true;
+
+            await sdk.SdkTokenApi.PreCacheHBBidTokensAfterInitialization(sdk, new[] { placement });
+            Assert.Equal(new[] { "bt0", "bt1" }, sdk.SdkTokenApi.GetAllBidTokensByPlacement()["hb"]);
+            Assert.Equal("bt1", sdk.SdkTokenApi.AsRealtimeAdUrlPost()["request[precached_tokens][1]"]);
+
+            Assert.True(await sdk.SdkTokenApi.FireTrackingUrls(new List<string> { $"http://127.0.0.1:{port}/track" }));
+            lock (paths) Assert.Equal(new[] { "/ads", "/ads", "/track" }, paths);
+        }
+    }
+}

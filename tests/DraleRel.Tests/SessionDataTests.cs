@@ -26,6 +26,25 @@ namespace DraleRel.Tests
             Assert.Equal("p1", events[1].GetObject()["placement_id"].GetString());
             Assert.Equal("portrait", events[2].GetObject()["orientation"].GetString());
         }
+
+        [Fact]
+        public async Task NoEndpointKeepsRowsAndDisablingClearsThem()
+        {
+            var sdk = await TestSdk.NewSdk();
+            var session = sdk.SessionData;
+            session.UpdateAfterConfigResponse(new SharedConfig(), sdk, TestSdk.Json("{\"session\":{\"enabled\":true}}"));
+            session.RememberAdsCachedEvent("e1", true, "a.png");
+            session.RememberAdsCachedEvent("e2", true, "a.MP4");
+
+            Assert.False(await session.SendSessionDataReport());
+            string report = await session.GetReportAndClear();
+            Assert.Contains("video_cached : cached", report);
+            Assert.Single(report.Split('\n', System.StringSplitOptions.RemoveEmptyEntries));
+
+            session.RememberAshwidEnabled(true);
+            session.UpdateAfterConfigResponse(new SharedConfig(), sdk, TestSdk.Json("{\"session\":{\"enabled\":false}}"));
+            Assert.Equal(string.Empty, await session.GetReportAndClear());
+        }
     }
 }
 

@@ -112,25 +112,4 @@ namespace DraleRel.shared
             return true;
         }
     }
-
-    /// <summary>Settings of one namespace that are kept on disk.</summary>
-    internal class PersistentSettings
-    {
-        private readonly string m_nameSpace;
-
-        public PersistentSettings(string nameSpace)
-        {
-            m_nameSpace = nameSpace;
-        }
-
-        public long SdkTokenApiSuspendTimestamp
-        {
-            get
-            {
-                string path = Models.Storage.LocalStorage.PathOf(m_nameSpace, nameof(SdkTokenApiSuspendTimestamp));
-                return System.IO.File.Exists(path) && long.TryParse(System.IO.File.ReadAllText(path), out long ticks) ? ticks : 0;
-            }
-            set => System.IO.File.WriteAllText(Models.Storage.LocalStorage.PathOf(m_nameSpace, nameof(SdkTokenApiSuspendTimestamp)), value.ToString());
-        }
-    }
 }

@@ -83,4 +83,24 @@ namespace DraleRel.shared
         /// <summary>Where ads are requested.</summary>
         public string EndpointAds { get; set; }
     }
+
+    /// <summary>Settings of one namespace that are kept on disk.</summary>
+    internal class PersistentSettings
+    {
+        private readonly string m_suspendTimestampPath;
+
+        public PersistentSettings(string nameSpace)
+        {
+            m_suspendTimestampPath = Models.Storage.LocalStorage.PathOf(nameSpace, nameof(SdkTokenApiSuspendTimestamp));
+        }
+
+        public long SdkTokenApiSuspendTimestamp
+        {
+            get
+            {
+                return System.IO.File.Exists(m_suspendTimestampPath) && long.TryParse(System.IO.File.ReadAllText(m_suspendTimestampPath), out long ticks) ? ticks : 0;
+            }
+            set => System.IO.File.WriteAllText(m_suspendTimestampPath, value.ToString());
+        }
+    }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.Threading.Tasks;
 using DraleRel.shared;
+using DraleRel.shared.Controllers._6._9.x;
 using DraleRel.shared.Models.RealTimeAds;
 using Windows.UI.Core;
 using Windows.UI.Xaml;
@@ -44,6 +45,20 @@ namespace DraleRel.Tests
         }
 
         [Fact]
+        public async Task V2TokenAndTheTokenSavedForBeforeInitialization()
+        {
+            var sdk = new AnalyticsService("DraleRel", new Placement { referenceId = "hb", IsHeaderBidding = true, MaxHbCache = 1 });
+            sdk.SdkTokenApi.IsEnabled = true;
+            InstanceManager.Environemnt["DraleRel"].AdManagers["hb"].CreateRealtimeHeaderBiddingAdBundleFromMarkup(TestSdk.Json("{\"bid_token\":\"t1\"}"));
+            var v2 = TestSdk.Json(RealTimeAdsSuperToken.DecodeSuperTokenIntoString(sdk.SdkTokenApi.GetMediatorTokenV2()));
+            Assert.Equal("t1", v2["bid_tokens"].GetArray()[0].GetString());
+
+            Assert.True(await sdk.SdkTokenApi.SaveMediationTokenForBeforeInitialize());
+            Assert.Equal("t1", Decode(await SdkTokenApiController.GetV3MediatorTokenBeforeInitialization(0))["precached_tokens"].GetArray()[0].GetString());
+            Assert.Equal(0, Decode(await SdkTokenApiController.GetV3MediatorTokenBeforeInitialization(0, true))["precached_tokens"].GetArray().Count);
+        }
+
+        [Fact]
         public async Task OrdinalResetsAfterTheAppStayedAwayLongerThanTheTimeout()
         {
             var sdk = await SdkWithBidTokens();
@@ -76,6 +91,13 @@ namespace DraleRel.Tests
 
             Assert.False(api.ParseAdMarkupAndDownloadAdAssets("hb", manager, "{\"version\":3,\"event_id\":\"e3\"}"));
             Assert.False(api.ParseAdMarkupAndDownloadAdAssets("hb", manager, "not json"));
+
+            for (int n = 0; n < 10; n++)
+            {
+                api.ParseAdMarkupAndDownloadAdAssets("hb", manager, $"{{\"version\":1,\"event_id\":\"n{n}\"}}");
+            }
+            Assert.True(api.AreAssetsBlockedByEventId("e2"));
+            Assert.False(api.AreAssetsBlockedByEventId("n0"));
         }
     }
 }
@@ -120,6 +142,10 @@ namespace DraleRel.Tests
 
             Assert.True(await sdk.SdkTokenApi.FireTrackingUrls(new List<string> { $"http://127.0.0.1:{port}/track" }));
             lock (paths) Assert.Equal(new[] { "/ads", "/ads", "/track" }, paths);
+
+            sdk.SdkTokenApi.FireWinNotification(new AdBundle { RequestAd = $"{{\"notification\":[\"http://127.0.0.1:{port}/win\"]}}" });
+            for (int wait = 0; wait < 50 && paths.Count < 4; wait++) await Task.Delay(100);
+            lock (paths) Assert.Equal("/win", paths[3]);
         }
     }
 }

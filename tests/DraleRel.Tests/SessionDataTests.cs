@@ -45,6 +45,41 @@ namespace DraleRel.Tests
             session.UpdateAfterConfigResponse(new SharedConfig(), sdk, TestSdk.Json("{\"session\":{\"enabled\":false}}"));
             Assert.Equal(string.Empty, await session.GetReportAndClear());
         }
+
+        [Fact]
+        public async Task ConfigTurnsRecordingOnAndALimitBelowOneGivesForty()
+        {
+            var sdk = await TestSdk.NewSdk();
+            var session = sdk.SessionData;
+            int configs = 0;
+            session.m_onNewConfigReceivedEvent += (sender, e) => configs++;
+            session.RememberLoadAdByPublisher("p1");
+            session.RememberInitializationStart();
+            Thread.Sleep(2);
+            session.RememberInitializationStart();
+
+            session.UpdateAfterConfigResponse(new SharedConfig(), sdk, TestSdk.Json("{\"session\":{\"enabled\":true,\"limit\":0}}"));
+            Assert.True(configs > 0);
+            Assert.Equal(40, session.SessionDataLimit);
+            Assert.Single((await session.GetJsonReport())["session_events"].GetArray());
+        }
+
+        [Fact]
+        public async Task RowsAboveTheLimitStayForTheNextReport()
+        {
+            var sdk = await TestSdk.NewSdk();
+            var session = sdk.SessionData;
+            session.UpdateAfterConfigResponse(new SharedConfig(), sdk, TestSdk.Json("{\"session\":{\"enabled\":true,\"limit\":2}}"));
+            foreach (string eventId in new[] { "e1", "e2", "e3" })
+            {
+                session.RememberAdExpired(eventId);
+                Thread.Sleep(2);
+            }
+
+            Assert.Equal(2, (await session.GetJsonReport())["session_events"].GetArray().Count);
+            Thread.Sleep(50);
+            Assert.Contains("e3", await session.GetReportAndClear());
+        }
     }
 }
 

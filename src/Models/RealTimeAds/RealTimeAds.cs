@@ -52,7 +52,7 @@ namespace DraleRel.shared.Models.RealTimeAds
         public static string GetStringFromAdmRealTime(string markup)
         {
             string adm = JsonValue.Parse(markup).GetObject().GetNamedString("adm", string.Empty);
-            return Encoding.UTF8.GetString(Convert.FromBase64String(adm));
+            return RealTimeAdsSuperToken.DecodeSuperTokenIntoString(adm);
         }
     }
 }

@@ -25,6 +25,25 @@ namespace DraleRel.Tests
             Assert.Equal(new[] { "init", "load_ad", "orientation" }, events.Select(e => e.GetObject()["event"].GetString()));
             Assert.Equal("p1", events[1].GetObject()["placement_id"].GetString());
             Assert.Equal("portrait", events[2].GetObject()["orientation"].GetString());
+
+            for (int i = 0; i < 10; i++)
+            {
+                session.RememberAdExpired("e" + i);
+            }
+            Assert.Equal(10, (await session.GetJsonReport())["session_events"].GetArray().Count);
+        }
+
+        [Fact]
+        public async Task AnUnreadableDatabaseDropsEvents()
+        {
+            string nameSpace = TestSdk.NewNameSpace();
+            System.IO.File.WriteAllText(DraleRel.shared.Models.Storage.LocalStorage.PathOf(nameSpace, "SessionDataRow.json"), "{");
+            var sdk = new AnalyticsService(nameSpace);
+            await Task.Delay(500);
+            sdk.SessionData.UpdateAfterConfigResponse(new SharedConfig(), sdk, TestSdk.Json("{\"session\":{\"enabled\":true}}"));
+            sdk.SessionData.RememberAdExpired("e1");
+            await Task.Delay(100);
+            Assert.Empty((await sdk.SessionData.GetJsonReport())["session_events"].GetArray());
         }
 
         [Fact]
@@ -79,6 +98,12 @@ namespace DraleRel.Tests
             Assert.Equal(2, (await session.GetJsonReport())["session_events"].GetArray().Count);
             Thread.Sleep(50);
             Assert.Contains("e3", await session.GetReportAndClear());
+
+            session.SessionDataLimit = 0;
+            session.RememberAdExpired("e4");
+            Thread.Sleep(2);
+            session.RememberAdExpired("e5");
+            Assert.Equal(2, (await session.GetJsonReport())["session_events"].GetArray().Count);
         }
     }
 }

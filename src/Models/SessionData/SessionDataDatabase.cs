@@ -1,9 +1,9 @@
 /*
  * Persists session event rows in a per-namespace database table and hands them back oldest first.
  * Initialize must finish before AddEvent proceeds, because AddEvent awaits the m_ready signal that
- * Initialize completes. AddEvent saves a row and counts the table under a lock on m_table, then
- * raises m_onMaxRecordsReached once the count reaches the limit. GetAllRecordsAndClear empties the
- * table under the same lock.
+ * Initialize completes; if the database could not be opened, AddEvent drops the row. AddEvent
+ * saves a row and counts the table under a lock on m_table, then raises m_onMaxRecordsReached once
+ * the count reaches the limit. GetAllRecordsAndClear empties the table under the same lock.
  */
 using System;
 using System.Collections.Generic;
@@ -20,8 +20,8 @@ namespace DraleRel.shared.Models.SessionData
 		private DbTable_1<SessionDataRow> m_table;
 		public event EventHandler m_onMaxRecordsReached;
 		/// <summary>
-		/// Completed by Initialize; AddEvent calls made before then wait on it rather than using
-		/// m_db and m_table before they are set.
+		/// Completed by Initialize, true once m_db and m_table are open; AddEvent calls made before
+		/// then wait on it rather than using m_db and m_table before they are set.
 		/// </summary>
 		private TaskCompletionSource<bool> m_ready = new TaskCompletionSource<bool> ();
 		private int m_maxNumRecords = 1000;
@@ -50,30 +50,33 @@ namespace DraleRel.shared.Models.SessionData
 		{
 
 			if (!this.IsInitialized) {
-				await SetupDatabase ();
-				this.IsInitialized = true;
-				m_ready.SetResult (true);
+				this.IsInitialized = await SetupDatabase ();
+				m_ready.SetResult (this.IsInitialized);
 			}
 		}
 
-		private async Task SetupDatabase ()
+		private async Task<bool> SetupDatabase ()
 		{
-			// Errors while opening the database are logged and not rethrown, so Initialize still
-			// marks the instance ready.
-			await Task.Run (async () => {
+			// Errors while opening the database are logged and not rethrown; false tells Initialize
+			// that the instance is not ready.
+			return await Task.Run (async () => {
 
 				try {
 					m_db = await InstanceManager.Environemnt [m_nameSpace].GetDbSafeAsync ();
 					m_table = InstanceManager.Environemnt [m_nameSpace].GetTableSafe<SessionDataRow> ();
+					return true;
 				} catch (Exception ex) {
 					m_log.Error (ex.ToString());
+					return false;
 				}
 			});
 		}
 
 		public async void AddEvent (SessionDataRow sessionEvent, bool checkForMaxRecords = true)
 		{
-			await m_ready.Task;
+			if (!await m_ready.Task) {
+				return;
+			}
 			if (string.IsNullOrWhiteSpace (sessionEvent.Event)) {
 				m_log.Error ("Session Data Record couldn't be saved because it doesn't have an Event.");
 				return;
@@ -110,8 +113,9 @@ namespace DraleRel.shared.Models.SessionData
 						count = allRecords.Count;
 						m_table.Purge ();
 						// With a limit of 1000 and 1200 stored rows, the 200 newest are saved
-						// again without the limit check, and the oldest 1000 are returned.
-						if (count > m_maxNumRecords) {
+						// again without the limit check, and the oldest 1000 are returned; a
+						// limit of zero or less returns every row.
+						if (m_maxNumRecords > 0 && count > m_maxNumRecords) {
 							for (long i = m_maxNumRecords; i < allRecords.Count; i++) {
 								AddEvent (allRecords [(int)i], false);
 							}
@@ -125,6 +129,9 @@ namespace DraleRel.shared.Models.SessionData
 
 		internal void ClearAllRecords ()
 		{
+			if (!IsInitialized) {
+				return;
+			}
 			m_db.BulkWrite (() => {
 				lock (m_table) {
 					m_table.Purge ();

@@ -2,8 +2,9 @@
  * Holds one session analytics event as stored in the database, with its kind in Event and its time
  * in Timestamp. The Event value decides which other fields matter: ToString and
  * AddEventSpecificJsonFields both switch on it, and both throw for any value not among the listed
- * event constants. Timestamp is both the primary key and the only supported index, "timestamp",
- * which the database queries to return rows oldest first.
+ * event constants. Id is the primary key, so rows recorded within the same millisecond are kept
+ * apart; Timestamp is the only supported index, "timestamp", which the database queries to return
+ * rows oldest first.
  */
 using System;
 using DraleRel.utils;
@@ -49,6 +50,8 @@ namespace DraleRel.shared.Models.SessionData.Events
 		public string Event {get;set;}
 		[DataMember]
 		public long Timestamp { get; set; } = MiscUtils.GetTimeStamp ();
+		[DataMember]
+		public string Id { get; set; } = Guid.NewGuid ().ToString ();
 		[DataMember]
 		public bool Success { get; set; }
 		[DataMember]
@@ -215,9 +218,7 @@ namespace DraleRel.shared.Models.SessionData.Events
 
 		public object GetPrimaryKey ()
 		{
-			// The key is the same value as the timestamp index, so both identify a row by its
-			// time.
-			return MiscUtils.ToPrimitiveType (Timestamp);
+			return Id;
 		}
 	}
 }

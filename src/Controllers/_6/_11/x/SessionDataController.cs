@@ -141,8 +141,6 @@ namespace DraleRel.shared.Controllers._6._11.x
                         }
 
                         m_sessionDataDatabase.SetRecordLimit(limit);
-
-                        OnConfigReceived();
                     }
 
                     if (IsEnabled == false)

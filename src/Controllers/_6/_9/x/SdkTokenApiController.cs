@@ -743,8 +743,7 @@ namespace DraleRel.shared.Controllers._6._9.x
             try
             {
                 var superToken = GetMediatorTokenV3(null, 0, true);
-                await SaveLastSuperToken(superToken);
-                return true;
+                return await SaveLastSuperToken(superToken);
             }
             catch (Exception e)
             {

@@ -70,9 +70,9 @@ namespace DraleRel.shared
 
         public Task<DbInstance> GetDbSafeAsync() => Task.FromResult(m_db);
 
-        public DbTable_1<T> GetTableSafe<T>() where T : DBEntity
+        public DbTable<T> GetTableSafe<T>() where T : DBEntity
         {
-            return (DbTable_1<T>)m_tables.GetOrAdd(typeof(T), _ => new DbTable_1<T>(m_nameSpace));
+            return (DbTable<T>)m_tables.GetOrAdd(typeof(T), _ => new DbTable<T>(m_nameSpace));
         }
     }
 

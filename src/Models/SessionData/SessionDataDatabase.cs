@@ -17,7 +17,7 @@ namespace DraleRel.shared.Models.SessionData
 	internal class SessionDataDatabase : ModelBase
 	{
 		private DbInstance m_db;
-		private DbTable_1<SessionDataRow> m_table;
+		private DbTable<SessionDataRow> m_table;
 		public event EventHandler m_onMaxRecordsReached;
 		/// <summary>
 		/// Completed by Initialize, true once m_db and m_table are open; AddEvent calls made before

@@ -9,7 +9,7 @@ using DraleRel.shared.Models.Storage;
 namespace DraleRel.shared.Models
 {
     /// <summary>
-    /// A row that a DbTable_1 can keep: a primary key and the values of its named indexes.
+    /// A row that a DbTable can keep: a primary key and the values of its named indexes.
     /// </summary>
     internal interface DBEntity
     {
@@ -46,13 +46,13 @@ namespace DraleRel.shared.Models
     /// A table of rows of one type, keyed by their primary key, kept as a JSON file in the app's
     /// local folder so that rows survive a restart.
     /// </summary>
-    internal class DbTable_1<T> where T : DBEntity
+    internal class DbTable<T> where T : DBEntity
     {
         private readonly string m_path;
         private readonly DataContractJsonSerializer m_serializer = new DataContractJsonSerializer(typeof(List<T>));
         private readonly Dictionary<object, T> m_rows = new Dictionary<object, T>();
 
-        public DbTable_1(string nameSpace)
+        public DbTable(string nameSpace)
         {
             m_path = LocalStorage.PathOf(nameSpace, typeof(T).Name + ".json");
             if (File.Exists(m_path))

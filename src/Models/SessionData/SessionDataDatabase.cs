@@ -116,8 +116,8 @@ namespace DraleRel.shared.Models.SessionData
 						// again without the limit check, and the oldest 1000 are returned; a
 						// limit of zero or less returns every row.
 						if (m_maxNumRecords > 0 && count > m_maxNumRecords) {
-							for (long i = m_maxNumRecords; i < allRecords.Count; i++) {
-								AddEvent (allRecords [(int)i], false);
+							for (int i = m_maxNumRecords; i < allRecords.Count; i++) {
+								AddEvent (allRecords [i], false);
 							}
 							allRecords = allRecords.GetRange (0, m_maxNumRecords);
 						}

@@ -69,10 +69,10 @@ namespace DraleRel.shared.Controllers._6._11.x
                 // The window handler records foreground and background transitions for as long as
                 // this object stays subscribed.
                 Window.Current.CoreWindow.Activated += CoreWindow_Activated;
-                m_sessionDataDatabase.m_onMaxRecordsReached -= M_savedEventsModel_m_onMaxRecordsReached;
+                m_sessionDataDatabase.m_onMaxRecordsReached -= M_sessionDataDatabase_m_onMaxRecordsReached;
                 // When the database reaches its limit it raises this event, which starts an upload
                 // of everything stored.
-                m_sessionDataDatabase.m_onMaxRecordsReached += M_savedEventsModel_m_onMaxRecordsReached;
+                m_sessionDataDatabase.m_onMaxRecordsReached += M_sessionDataDatabase_m_onMaxRecordsReached;
                 // Initialize is async void, so the constructor carries on once the database
                 // initialization first awaits and never sees its result; failures there are logged
                 // inside Initialize.
@@ -407,14 +407,12 @@ namespace DraleRel.shared.Controllers._6._11.x
                     return;
                 }
 
-                var muteEvent = new SessionDataRow()
+                m_sessionDataDatabase.AddEvent(new SessionDataRow()
                 {
                     Event = "mute",
                     EventId = eventId,
                     Muted = muted
-                };
-
-                m_sessionDataDatabase.AddEvent(muteEvent);
+                });
             }
             catch (Exception ex)
             {
@@ -680,7 +678,7 @@ namespace DraleRel.shared.Controllers._6._11.x
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private async void M_savedEventsModel_m_onMaxRecordsReached(object sender, EventArgs e)
+        private async void M_sessionDataDatabase_m_onMaxRecordsReached(object sender, EventArgs e)
         {
             try
             {

@@ -29,16 +29,7 @@ using Windows.UI.Xaml;
 
 namespace DraleRel.shared.Controllers._6._9.x
 {
-    internal class SdkTokenApiController: LoggableBase<SdkTokenApiController>,
-
-        #region API
-        //
-
-        ISdkTokenApiController
-        
-        //
-        #endregion
-
+    internal class SdkTokenApiController: LoggableBase<SdkTokenApiController>, ISdkTokenApiController
     {
         #region FIELDS AND CONSTANTS
         //
@@ -226,12 +217,12 @@ namespace DraleRel.shared.Controllers._6._9.x
         public string GetMediatorTokenV2(string placement = null, long maxSuperTokenSize = 0, bool dontIncrementOrdinal = false)
         {
             
-            var temp = m_superTokenModel.GetMediatorToken(placement, maxSuperTokenSize, m_ordinalViewCountModel.GetOrdinalRequestCount());
+            var mediatorToken = m_superTokenModel.GetMediatorToken(placement, maxSuperTokenSize, m_ordinalViewCountModel.GetOrdinalRequestCount());
             if (!dontIncrementOrdinal)
             {
                 m_ordinalViewCountModel.IncrementOrdinalRequestCount();
             }
-            return temp;
+            return mediatorToken;
         }
 
 
@@ -760,11 +751,11 @@ namespace DraleRel.shared.Controllers._6._9.x
         {
             try
             {
-                var temp = JsonValue.Parse(ad.RequestAd).GetObject();
+                var adJson = JsonValue.Parse(ad.RequestAd).GetObject();
                 List<string> urls = new List<string>();
-                if (temp.ContainsKey("notification"))
+                if (adJson.ContainsKey("notification"))
                 {
-                    urls = JsonUtils.ExtractUrlsFromJsonArrayIntoList(temp["notification"]);
+                    urls = JsonUtils.ExtractUrlsFromJsonArrayIntoList(adJson["notification"]);
 
                     if (urls.Count <= 0) return;
 

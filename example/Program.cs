@@ -1,5 +1,5 @@
-// Example app: does the app's part for the SDK and runs its jobs (the numbers of
-// ../shared/DESIGN.md) against the stand-in ad server and BI endpoint in stubs/Server.
+// Example app: does the app's part for the SDK and calls each of its parts against the stand-in ad
+// server and BI endpoint in stubs/Server.
 // Usage: Example [port] [input file]   (defaults: 5080 and input.json beside the program)
 using System;
 using System.Collections.Generic;
@@ -31,18 +31,18 @@ Placement[] placements = input["placements"].GetArray().Select(p => p.GetObject(
 string hb = placements.First(p => p.IsHeaderBidding).referenceId;
 CoreWindow window = Window.Current.CoreWindow;
 
-Show("8. token saved by the last run, read before initialization", Decode(await SdkTokenApiController.GetV3MediatorTokenBeforeInitialization(maxTokenSize)));
+Show("token saved by the last run, read before initialization", Decode(await SdkTokenApiController.GetV3MediatorTokenBeforeInitialization(maxTokenSize)));
 
 var sdk = new AnalyticsService(nameSpace, placements);
 var environment = InstanceManager.Environemnt[nameSpace];
 var session = sdk.SessionData;
 var tokens = (SdkTokenApiController)sdk.SdkTokenApi;
 await Task.Delay(500); // the session database opens in the background
-Show("5. report sent before the BI endpoint is set (a mistake the SDK checks for)", await session.SendSessionDataReport());
+Show("report sent before the BI endpoint is set (a mistake the SDK checks for)", await session.SendSessionDataReport());
 environment.Config.EndpointSdkBi = server + "/bi";
 environment.Config.EndpointAds = server + "/ads";
 
-session.m_onNewConfigReceivedEvent += (sender, e) => Console.WriteLine("2. config received");
+session.m_onNewConfigReceivedEvent += (sender, e) => Console.WriteLine("config received");
 session.UpdateAfterConfigResponse(environment.Config, sdk, config);
 tokens.UpdateAfterConfigResponse(environment.Config, sdk, config, null);
 tokens.IsEnabled = true;
@@ -64,52 +64,52 @@ Record(() => session.RememberMuteByPublisher("event-1", true));
 Record(() => session.RememberUserWasRewarded("event-1"));
 Record(() => session.RememberUserDismissedAd("event-1"));
 Record(() => session.RememberAdExpired("event-2"));
-Show("4. text report of the rows left after the row limit sent the others", await session.GetReportAndClear());
+Show("text report of the rows left after the row limit sent the others", await session.GetReportAndClear());
 
 await tokens.PreCacheHBBidTokensAfterInitialization(sdk, placements);
-Show("12. bid tokens by placement after precaching", string.Join("; ", tokens.GetAllBidTokensByPlacement().Select(p => $"{p.Key}: {string.Join(", ", p.Value)}")));
-Show($"9. real-time ad request of {hb}", string.Join("; ", tokens.AsRealtimeAdUrlPost(hb).Select(f => $"{f.Key}={f.Value}")));
+Show("bid tokens by placement after precaching", string.Join("; ", tokens.GetAllBidTokensByPlacement().Select(p => $"{p.Key}: {string.Join(", ", p.Value)}")));
+Show($"real-time ad request of {hb}", string.Join("; ", tokens.AsRealtimeAdUrlPost(hb).Select(f => $"{f.Key}={f.Value}")));
 
-Show("7. ordinal view count", tokens.GetOrdinalRequestCount());
-Show("8. V2 token", Decode(tokens.GetMediatorTokenV2()));
-Show("8. V3 token", Decode(tokens.GetMediatorTokenV3()));
-Show($"8. V3 token within {maxTokenSize} characters", Decode(tokens.GetMediatorTokenV3(null, maxTokenSize)));
-Show("7. ordinal view count", tokens.GetOrdinalRequestCount());
+Show("ordinal view count", tokens.GetOrdinalRequestCount());
+Show("V2 token", Decode(tokens.GetMediatorTokenV2()));
+Show("V3 token", Decode(tokens.GetMediatorTokenV3()));
+Show($"V3 token within {maxTokenSize} characters", Decode(tokens.GetMediatorTokenV3(null, maxTokenSize)));
+Show("ordinal view count", tokens.GetOrdinalRequestCount());
 tokens.ResetOrdinalRequestCount();
-Show("7. ordinal view count after a reset", tokens.GetOrdinalRequestCount());
+Show("ordinal view count after a reset", tokens.GetOrdinalRequestCount());
 tokens.IncrementOrdinalRequestCount();
 Record(() => window.RaiseActivated(CoreWindowActivationState.Deactivated));
 Thread.Sleep(TimeSpan.FromSeconds(config["session"].GetObject().GetNamedNumber("timeout", 900) + 1));
 Record(() => window.RaiseActivated(CoreWindowActivationState.PointerActivated));
-Show("7. ordinal view count after the app was away longer than the session timeout", tokens.GetOrdinalRequestCount());
-Show("8. token saved for before initialization", await tokens.SaveMediationTokenForBeforeInitialize());
-Show("8. saved token read before initialization", Decode(await SdkTokenApiController.GetV3MediatorTokenBeforeInitialization(maxTokenSize)));
+Show("ordinal view count after the app was away longer than the session timeout", tokens.GetOrdinalRequestCount());
+Show("token saved for before initialization", await tokens.SaveMediationTokenForBeforeInitialize());
+Show("saved token read before initialization", Decode(await SdkTokenApiController.GetV3MediatorTokenBeforeInitialization(maxTokenSize)));
 
 string markup = await new HttpClient().GetStringAsync($"{server}/markup?placement={hb}");
 string eventId = tokens.GetEventIdFromAdMarkup(markup);
-Show($"10. assets of {eventId} blocked", tokens.AreAssetsBlockedByEventId(eventId));
-Show($"10. v2 markup parsed into an ad of {hb}", tokens.ParseAdMarkupAndDownloadAdAssets(hb, environment.AdManagers[hb], markup));
-Show($"10. assets of {eventId} blocked", tokens.AreAssetsBlockedByEventId(eventId));
+Show($"assets of {eventId} blocked", tokens.AreAssetsBlockedByEventId(eventId));
+Show($"v2 markup parsed into an ad of {hb}", tokens.ParseAdMarkupAndDownloadAdAssets(hb, environment.AdManagers[hb], markup));
+Show($"assets of {eventId} blocked", tokens.AreAssetsBlockedByEventId(eventId));
 foreach (IJsonValue other in input["markups"].GetArray())
 {
-    Show($"10. markup {other.GetString()} parsed", tokens.ParseAdMarkupAndDownloadAdAssets(hb, environment.AdManagers[hb], other.GetString()));
+    Show($"markup {other.GetString()} parsed", tokens.ParseAdMarkupAndDownloadAdAssets(hb, environment.AdManagers[hb], other.GetString()));
 }
 
 JsonObject ad = JsonValue.Parse(AdmForRealTimeAd.GetStringFromAdmRealTime(markup)).GetObject()["ads"].GetArray()[0].GetObject()["ad_markup"].GetObject();
 tokens.FireWinNotification(new AdBundle { RequestAd = ad.Stringify() });
-Show("11. tracking urls fired", await tokens.FireTrackingUrls(JsonUtils.ExtractUrlsFromJsonArrayIntoList(ad["tracking"])));
+Show("tracking urls fired", await tokens.FireTrackingUrls(JsonUtils.ExtractUrlsFromJsonArrayIntoList(ad["tracking"])));
 
-Show("5. session report sent", await session.SendSessionDataReport());
+Show("session report sent", await session.SendSessionDataReport());
 Record(() => session.RememberLoadAdByPublisher(hb));
-Show("4. JSON report", (await session.GetJsonReport()).Stringify());
+Show("JSON report", (await session.GetJsonReport()).Stringify());
 Record(() => session.RememberLoadAdByPublisher(hb));
 session.UpdateAfterConfigResponse(environment.Config, sdk, JsonValue.Parse("{\"session\":{\"enabled\":false}}").GetObject());
-Show("2. JSON report after a config that disables session data", (await session.GetJsonReport()).Stringify());
+Show("JSON report after a config that disables session data", (await session.GetJsonReport()).Stringify());
 Thread.Sleep(1000); // lets the background requests reach the server
 
-static void Show(string job, object result) => Console.WriteLine($"{job}: {result}");
+static void Show(string what, object result) => Console.WriteLine($"{what}: {result}");
 
-// Rows are keyed by their millisecond, so the app's events are a few milliseconds apart.
+// Rows are reported in the order of their millisecond, so the app's events are a few milliseconds apart.
 static void Record(Action action)
 {
     action();
